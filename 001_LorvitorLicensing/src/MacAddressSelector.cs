@@ -1,0 +1,11 @@
+using System.Net.NetworkInformation;
+
+namespace Lorvitor.Licensing
+{
+  /// <summary>
+  /// Binds the selector to the live network interface list; tests can supply another wrapper type.
+  /// </summary>
+  public class MacAddressSelector : MacAddressSelectorImpl<NetworkInterfaceWrapper>
+  {
+  }
+}
