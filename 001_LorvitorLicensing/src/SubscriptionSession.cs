@@ -103,7 +103,7 @@ public sealed class SubscriptionSession : IDisposable
         var data = reply.Data;
         if (!data.TryGetProperty("subscription", out var value))
             throw new CryptographicException("missing subscription");
-        var parsed = Wire.Read<Subscription>(reply.Data);
+        var parsed = Wire.Read<Subscription>(value);
         var seats = parsed.MaxAccounts;
         // A null MaxAccounts means unlimited and shows as "∞". Zero seats, an expiry not after
         // issue, or missing leases reject the whole reply.
