@@ -48,12 +48,24 @@ internal sealed class LocalInstallStore
         // the manifest and signature entries do not. Because each entry is hashed from the file as
         // written on disk, a hash mismatch leaves a bad file behind in target, which the finally
         // block then deletes.
-        foreach(ZipArchiveEntry entry in zip.Entries){cancellationToken.ThrowIfCancellationRequested();string name=entry.FullName.Replace('\\','/'),destination=ResolveInside(target,name);if(((entry.ExternalAttributes>>16)&0xF000)==0xA000)throw new InvalidDataException("The package contains a link.");if(name.EndsWith('/')){Directory.CreateDirectory(destination);continue;}if(!extracted.Add(name))throw new InvalidDataException("The package contains a duplicate entry.");if(name=="manifest.json"||name=="manifest.sig")continue;if(!expected.TryGetValue(name,out string? hash))throw new InvalidDataException("The package contains an unlisted file: "+name);if(progress!=null)progress("Extracting "+extracted.Count+" / "+expected.Count);Directory.CreateDirectory(Path.GetDirectoryName(destination)!);using(Stream source=entry.Open())using(FileStream output=new(destination,FileMode.CreateNew,FileAccess.Write))source.CopyTo(output);using var written=File.OpenRead(destination);if(!Convert.ToHexString(SHA256.HashData(written)).Equals(hash,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("The file hash does not match: "+name);}if(expected.Keys.Any(name => !extracted.Contains(name)))throw new InvalidDataException("The package is missing listed files.");File.WriteAllBytes(Path.Combine(target,"manifest.json"),manifestBytes);ZipArchiveEntry? signatureEntry=zip.GetEntry("manifest.sig");
+        foreach(ZipArchiveEntry entry in zip.Entries){cancellationToken.ThrowIfCancellationRequested();string name=entry.FullName.Replace('\\','/'),destination=ResolveInside(target,name);if(((entry.ExternalAttributes>>16)&0xF000)==0xA000)throw new InvalidDataException("The package contains a link.");if(name.EndsWith('/')){Directory.CreateDirectory(destination);continue;}if(!extracted.Add(name))throw new InvalidDataException("The package contains a duplicate entry.");if(name=="manifest.json"||name=="manifest.sig")continue;if(!expected.TryGetValue(name,out string? hash))throw new InvalidDataException("The package contains an unlisted file: "+name);if(progress!=null)progress("Extracting "+extracted.Count(expected.ContainsKey)+" / "+expected.Count);Directory.CreateDirectory(Path.GetDirectoryName(destination)!);using(Stream source=entry.Open())using(FileStream output=new(destination,FileMode.CreateNew,FileAccess.Write))source.CopyTo(output);using var written=File.OpenRead(destination);if(!Convert.ToHexString(SHA256.HashData(written)).Equals(hash,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("The file hash does not match: "+name);}if(expected.Keys.Any(name => !extracted.Contains(name)))throw new InvalidDataException("The package is missing listed files.");File.WriteAllBytes(Path.Combine(target,"manifest.json"),manifestBytes);ZipArchiveEntry? signatureEntry=zip.GetEntry("manifest.sig");
         // Save runs after the last cancellation check, so a state file is written only once every
         // file has been extracted and verified. The version that was current becomes Previous,
         // which means only one earlier version is kept for rollback.
         signatureEntry!.ExtractToFile(Path.Combine(target,"manifest.sig"));var state=new VersionChange(new ArchiveDescriptor(directoryName,manifest.Version,origin),previous?.Current);cancellationToken.ThrowIfCancellationRequested();Save(state);committed=true;return state;
         }finally{if(!committed&&Directory.Exists(target))Directory.Delete(ResolveInside(versionsDirectory,directoryName),true);}}}
+    /// <summary>
+    /// Downloads the newest release and imports it, recording the archive's SHA-256 as its origin.
+    /// </summary>
+    public async Task<VersionChange> InstallLatestAsync(AssetReference release,HttpMessageHandler handler,CancellationToken cancellationToken=default)
+    {
+        using var downloader=new ReleaseDownloader(handler);
+        using TempDownload download=await downloader.DownloadAsync(release,cancellationToken).ConfigureAwait(false);
+        await using Stream archive=File.OpenRead(download.FilePath);
+        string hash=Convert.ToHexString(await SHA256.HashDataAsync(archive,cancellationToken).ConfigureAwait(false)).ToLowerInvariant();
+        archive.Position=0;
+        return ImportArchive(archive,null,hash,null,null,cancellationToken);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public VersionChange Rollback(){string lockPath=Path.Combine(Root,".lock");
     // The lock file is opened with FileMode.Open, so a root where no import has ever run fails
     // here. LocateArchive is called first so that rollback to a folder with no launcher is refused

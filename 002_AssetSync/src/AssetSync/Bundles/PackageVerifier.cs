@@ -25,7 +25,7 @@ internal static class PackageVerifier {
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	internal static void VerifyEntrySignature(ZipArchive archive, byte[] data, string pem) {
-		var signatureEntry = archive.GetEntry("Updates.key");
+		var signatureEntry = archive.GetEntry("manifest.sig");
 		if (signatureEntry is null) {
 			throw new InvalidDataException("Archive has no signature file.");
 		}

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
+using App.Theme;
 using AssetSync.Bundles;
 using Lorvitor.Licensing;
 using Lorvitor.Licensing.Desktop;
@@ -56,7 +57,7 @@ internal sealed partial class LauncherWindow : Window
 
     this.StatusText.Visibility = Visibility.Visible;
 
-    this.StatusText.Foreground = CreateBrush("#ff6a6a");
+    this.StatusText.Foreground = ThemeHelper.ParseBrush("#ff6a6a");
   }
 
   private static string GetApplicationDirectory()
@@ -88,7 +89,7 @@ internal sealed partial class LauncherWindow : Window
     internal void OnLicenseClicked(object sender, RoutedEventArgs e)
     {
       new LicenseWindow(this.Window.session2, null) { Owner = this.Window }.ShowDialog();
-      this.Window.Reload(null);
+      this.Window.UpdateUi(null);
     }
 
     internal void OnCancelClicked(object sender, RoutedEventArgs e) =>
@@ -98,17 +99,17 @@ internal sealed partial class LauncherWindow : Window
     {
       try
       {
-        VersionChange change = this.Window.Navigator.GetPendingChange();
+        VersionChange change = this.Window.Navigator.LoadState();
         if (change != null)
         {
-          LaunchExecutable(this.Window.Navigator.GetExecutablePath(change.Current));
+          LaunchExecutable(this.Window.Navigator.LocateArchive(change.Current));
           return;
         }
 
         if (HasPayload)
         {
-          if (await this.Window.CheckAsync())
-            await this.Window.DownloadAsync(
+          if (await this.Window.EnsureSessionAsync())
+            await this.Window.InstallAsync(
               () => Assembly.GetExecutingAssembly().GetManifestResourceStream(Strings.Resource),
               default);
         }
@@ -125,7 +126,7 @@ internal sealed partial class LauncherWindow : Window
 
     internal void OnWindowClosing(object sender, CancelEventArgs e)
     {
-      if (this.Window.IsBusy)
+      if (this.Window.isBusy)
       {
         e.Cancel = true;
         this.Window.StatusText.Text = Strings.ClosingBusy;

@@ -16,7 +16,7 @@ internal sealed partial class LauncherWindow : Window
     {
         internal async void CheckUpdate()
         {
-            await Window.CheckUpdateAsync();
+            await Window.startAsync();
         }
 
         internal async void Rollback()
@@ -29,14 +29,14 @@ internal sealed partial class LauncherWindow : Window
         {
             // A second click while an operation runs is ignored instead of starting an overlapping
             // switch.
-            if (Window.busy) return;
+            if (Window.isBusy) return;
             try
             {
                 // Running instances are stopped before busy is set, so this step runs even if the
                 // later checks fail.
                 KillRunningInstances();
                 Window.SetBusy(true);
-                ArchiveDescriptor current = Window.Navigator.ReadSession()?.Previous
+                ArchiveDescriptor current = Window.Navigator.LoadState()?.Previous
                     ?? throw new InvalidOperationException("マゲアから現在のランナー情報が送られていません。マゲアを起動してから実行してください");
                 // The server lookup is keyed by this hash, so a missing hash stops here rather
                 // than querying with null.
@@ -48,7 +48,7 @@ internal sealed partial class LauncherWindow : Window
                     CancellationToken.None);
 
                 // 以前のランナーの簡易情報ファイルが正規の情報と同じかを確認する。
-                string previousDirectory = Path.GetDirectoryName(Window.Navigator.RunnerPath(current))!;
+                string previousDirectory = Path.GetDirectoryName(Window.Navigator.LocateArchive(current))!;
                 byte[] bytes = await File.ReadAllBytesAsync(
                     Path.Combine(previousDirectory, "app-update.json"));
                 // The on-disk app-update.json must hash to the manifest hash from the server data
@@ -60,8 +60,8 @@ internal sealed partial class LauncherWindow : Window
                 await Task.Run(() => ReleaseIntegrity.VerifyDirectory(previousDirectory));
 
                 // Reached only when the manifest hash and the directory check both succeeded.
-                Window.Navigator.ActivatePrevious();
-                Window.Outcome("ゲーム情報の更新に成功しました");
+                Window.Navigator.Rollback();
+                Window.UpdateUi("ゲーム情報の更新に成功しました");
             }
             catch (Exception exception)
             {

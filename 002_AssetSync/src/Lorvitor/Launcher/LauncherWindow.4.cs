@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Wpf = System.Windows;
 
 namespace Lorvitor.Launcher;
 
@@ -24,7 +23,7 @@ internal sealed partial class LauncherWindow : Window
         }
         var licenseDenied = false;
         SetBusy(true);
-        this.StatusText.Visibility = Wpf.Visibility.Visible;
+        this.StatusText.Visibility = Visibility.Visible;
         BitMixer.ThreadCounter = -1792875611 ^ BitMixer.KeyMaterial;
         var checkingKey = BitMixer.MixSignedWords(856397891, -1357089529, -1714321449, -1792875611);
         BitMixer.ThreadCounter = -241423535 ^ BitMixer.KeyMaterial;
@@ -39,7 +38,7 @@ internal sealed partial class LauncherWindow : Window
         {
             new LicenseWindow(session2, null) { Owner = this }.ShowDialog();
         }
-        ResetStatus(null);
+        UpdateUi(null);
         // True only if a refresh or the licence window left a snapshot behind; other refresh
         // errors propagate to the caller.
         return session2.Snapshot is not null;
@@ -64,7 +63,7 @@ internal sealed partial class LauncherWindow : Window
                     // folder.
                     KillRunningInstances();
                     SetBusy(true);
-                    StatusText.Visibility = Wpf.Visibility.Visible;
+                    StatusText.Visibility = Visibility.Visible;
                     BitMixer.ThreadCounter = -757169485 ^ BitMixer.KeyMaterial;
                     var statusKey = BitMixer.MixSignedWords(1954017967, -2105241517, -1206578697, -757169485);
                     BitMixer.ThreadCounter = 2130052898 ^ BitMixer.KeyMaterial;
@@ -100,7 +99,7 @@ internal sealed partial class LauncherWindow : Window
                         }
                         // Runs only after both the hash lookup and the size check succeed, with
                         // the same linked token so cancellation still reaches it.
-                        Navigator.ApplyPackage(stream, null, hashHex, update.Version, update.ManifestSha256, operation.Token);
+                        Navigator.ImportArchive(stream, null, hashHex, update.Version, update.ManifestSha256, operation.Token);
                     });
                     var processPath = Environment.ProcessPath;
                     var root = Navigator.Root;
@@ -155,14 +154,14 @@ internal sealed partial class LauncherWindow : Window
                         BitMixer.ThreadCounter = -1855608028 ^ BitMixer.KeyMaterial;
                         statusDetail = string.Intern(StringDecryptor.GetString(doneKey, BitMixer.MixWordsSecondary(573550663, 1515619005, -1271495653, -1855608028)));
                     }
-                    ResetStatus(statusDetail);
+                    UpdateUi(statusDetail);
                 }
                 catch(Exception ex)
                 {
                     updateInProgress = false;
                     // A failure while resetting the status must not hide the original exception
                     // from ShowError.
-                    try { ResetStatus(null); } catch { }
+                    try { UpdateUi(null); } catch { }
                     ShowError(ex);
                 }
             }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using Lorvitor.Client;
 using Lorvitor.Licensing;
 
 namespace Lorvitor.Launcher;
@@ -28,13 +27,13 @@ internal sealed partial class LauncherWindow : Window
             try
             {
                 KillRunningInstances();
-                if (!await ensureSignedInAsync()) return;
+                if (!await EnsureSessionAsync()) return;
 
                 SetBusy(true);
                 StatusText.Visibility = Visibility.Visible;
                 StatusText.Text = "Checking for updates…";
                 var release = await session2.Client.GetUpdateAsync("app", null, cancellation.Token);
-                var current = Navigator.LoadManifest()?.Current;
+                var current = Navigator.LoadState()?.Current;
                 // The update is skipped only when both versions parse and the installed one is at
                 // least the latest; a missing manifest or an unparsable version always falls
                 // through to a download.
@@ -42,7 +41,7 @@ internal sealed partial class LauncherWindow : Window
                     && Version.TryParse(current.Version, out var installed)
                     && Version.TryParse(release.Version, out var latest)
                     && installed >= latest)
-                { SetBusy(false); toHands("You're up to date" + current.Version + "."); return; }
+                { SetBusy(false); UpdateUi("You're up to date" + current.Version + "."); return; }
 
                 // The file name is unique per run, so concurrent or leftover downloads never
                 // collide; the finally block below deletes it whether staging succeeds, fails or
@@ -53,7 +52,7 @@ internal sealed partial class LauncherWindow : Window
                     await session2.Client.DownloadAsync(release, file, new Progress<double>(f => showPercent(Math.Round(f * 100))), cancellation.Token);
                     // Staging reads from the temp copy through a stream factory, so the same path
                     // serves both a download and a file picked by hand.
-                    await DownloadAsync(() => File.OpenRead(file), cancellation.Token);
+                    await InstallAsync(() => File.OpenRead(file), cancellation.Token);
                 }
                 finally
                 { if (File.Exists(file)) File.Delete(file); }
@@ -63,7 +62,7 @@ internal sealed partial class LauncherWindow : Window
                 // Clearing the hand-off flag lets the user retry after a failure instead of every
                 // later start returning at once.
                 handingOff = false;
-                try { toHands(null); } catch { }
+                try { UpdateUi(null); } catch { }
                 ShowError(ex);
             }
         }
@@ -77,10 +76,10 @@ internal sealed partial class LauncherWindow : Window
         if (handingOff) return;
         try
         {
-            if (!await ensureSignedInAsync()) return;
+            if (!await EnsureSessionAsync()) return;
             var picker = new OpenFileDialog { Title = "Add a runtime file", Filter = "Lorvitor runtime files (*.exe, *.dll)|*.exe;*.dll", CheckFileExists = true };
             if (picker.ShowDialog(this) != true) return;
-            await DownloadAsync(() => File.OpenRead(picker.FileName), default);
+            await InstallAsync(() => File.OpenRead(picker.FileName), default);
         }
         catch (Exception ex) { ShowError(ex); }
     }

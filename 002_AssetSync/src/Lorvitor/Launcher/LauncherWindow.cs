@@ -1,12 +1,56 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Reflection;
 using System.Windows;
+using App.Theme;
+using AssetSync.Bundles;
+using Lorvitor.Licensing;
+using Lorvitor.Licensing.Desktop;
 
 namespace Lorvitor.Launcher;
 
 internal sealed partial class LauncherWindow : Window
 {
+    private readonly LocalInstallStore Navigator = new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvitor"));
+    private readonly SubscriptionSession session2;
+    private CancellationTokenSource? cancelSource;
+    private bool isBusy;
+    private bool handingOff;
+    private bool updateInProgress;
+
+    /// <summary>True when this launcher carries the app package as an embedded resource.</summary>
+    private static bool HasPayload => Assembly.GetExecutingAssembly().GetManifestResourceInfo(Strings.Resource) is not null;
+
+    /// <summary>Without a session of its own the window uses the shared one, and closes it when it closes.</summary>
+    public LauncherWindow(SubscriptionSession? session = null)
+    {
+        InitializeComponent();
+        session2 = session ?? ClientLicense.Session;
+        ThemeHelper.ApplyWindowTheme(this);
+        var state = new LaunchState { Window = this, session = session };
+        var actions = new LauncherActions { menu = launcherMenu, context = state };
+        launchButton.Click += state.OnLaunchClicked;
+        cancelButton.Click += state.OnCancelClicked;
+        cancelButton2.Click += state.OnLicenseClicked;
+        menuButton.Click += actions.ShowMenu;
+        nextMenuItem.Click += (_, _) => state.CheckUpdate();
+        exitMenuItem.Click += (_, _) => state.Rollback();
+        pickFileMenuItem.Click += async (sender, e) => await onPickFile(sender, e);
+        resumeButton.Click += (_, _) => state.SwitchToPrevious();
+        nagafat3tstmj.Click += async (_, _) => await InstallAsync();
+        Closing += state.OnWindowClosing;
+        Closed += state.OnWindowClosed;
+        UpdateUi();
+    }
+
+    private void showPercent(double percent)
+    {
+        progressBar.IsIndeterminate = false;
+        progressBar.Value = percent;
+        StatusText.Text = percent + "%";
+    }
+
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SetBusy(bool c)
     {
