@@ -127,7 +127,6 @@ internal sealed class ReleaseHost(string assets, byte[] archive, bool sendLength
     }
 }
 
-[Collection("temp downloads")]
 public class ReleaseDownloaderTests
 {
     private static string Assets(params string[] names) =>
