@@ -43,8 +43,8 @@ public sealed class SubscriptionSession : IDisposable
     /// Throws when licensing is not enforced in this build.
     public LicenseClient Client =>
         client ?? throw new LicenseDeniedException(
-            "not-enforced",
-            "licensing is not enforced in this build");
+            "licensing is not enforced in this build",
+            "not-enforced");
 
     public event Action? Changed { add => changed += value; remove => changed -= value; }
 
@@ -217,7 +217,7 @@ public sealed class SubscriptionSession : IDisposable
                 cancellation).ConfigureAwait(false);
             // A successful reply that grants no live lease still counts as a failed start.
             if (!HasLease(account))
-                throw new LicenseDeniedException("expired", "authorization lapsed");
+                throw new LicenseDeniedException("authorization lapsed", "expired");
         }
         catch
         {

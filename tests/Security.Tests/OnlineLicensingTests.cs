@@ -84,7 +84,8 @@ public sealed class OnlineLicensingTests : IDisposable
         Assert.False(session.HasLease("acct"));
 
         server.Grant = _ => Subscription(null, TestLicenseServer.Now + 3600);
-        await Assert.ThrowsAsync<LicenseDeniedException>(() => session.StartAsync("other"));
+        var lapsed = await Assert.ThrowsAsync<LicenseDeniedException>(() => session.StartAsync("other"));
+        Assert.Equal(("expired", "authorization lapsed"), (lapsed.Code, lapsed.Message));
         Assert.False(session.HasLease("other"));
         Assert.Contains("license/v1/stop", server.Actions);
     }
@@ -167,7 +168,8 @@ public sealed class OnlineLicensingTests : IDisposable
         Assert.Null(LicenseConfiguration.Embedded());
         using var session = SubscriptionSession.OpenDefault();
         Assert.False(session.Configured);
-        await Assert.ThrowsAsync<LicenseDeniedException>(() => session.ActivateAsync("ABCD"));
+        var denied = await Assert.ThrowsAsync<LicenseDeniedException>(() => session.ActivateAsync("ABCD"));
+        Assert.Equal(("not-enforced", "licensing is not enforced in this build"), (denied.Code, denied.Message));
         Assert.Throws<InvalidDataException>(() => new LicenseConfiguration("http://license.test/", server.Key.ExportSubjectPublicKeyInfoPem()).Validate());
         Assert.Equal("http://127.0.0.1:5080/", new LicenseConfiguration("http://127.0.0.1:5080", server.Key.ExportSubjectPublicKeyInfoPem()).Validate().AbsoluteUri);
     }

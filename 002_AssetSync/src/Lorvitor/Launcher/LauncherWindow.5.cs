@@ -41,7 +41,7 @@ internal sealed partial class LauncherWindow : Window
                     && Version.TryParse(current.Version, out var installed)
                     && Version.TryParse(release.Version, out var latest)
                     && installed >= latest)
-                { SetBusy(false); UpdateUi("You're up to date" + current.Version + "."); return; }
+                { SetBusy(false); UpdateUi("You're up to date: " + current.Version + "."); return; }
 
                 // The file name is unique per run, so concurrent or leftover downloads never
                 // collide; the finally block below deletes it whether staging succeeds, fails or

@@ -41,6 +41,7 @@ internal sealed partial class LauncherWindow : Window
         nagafat3tstmj.Click += async (_, _) => await InstallAsync();
         Closing += state.OnWindowClosing;
         Closed += state.OnWindowClosed;
+        SetBusy(false);
         UpdateUi();
     }
 
