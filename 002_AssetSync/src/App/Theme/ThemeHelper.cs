@@ -19,7 +19,7 @@ internal static class ThemeHelper
     /// a resource.
     /// </summary>
     public static System.Windows.Media.Imaging.BitmapImage LogoImage(string fileName) =>
-        new(new Uri("pack://application:,,,/" + typeof(ThemeHelper).Assembly.GetName().Name + "/Resources/" + fileName));
+        new(new Uri("pack://application:,,,/" + typeof(ThemeHelper).Assembly.GetName().Name + ";component/Resources/" + fileName));
 
     public static void ApplyWindowTheme(Window w)
     {

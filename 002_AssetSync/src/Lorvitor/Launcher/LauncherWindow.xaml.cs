@@ -37,9 +37,9 @@ internal sealed partial class LauncherWindow : Window
 
     private async Task InstallAsync()
     {
-        // The subscription check runs before isBusy is set, so a failed check leaves only
-        // its message behind.
-        if (!await CheckSubscriptionAsync()) return;
+        // Does nothing while busy, which includes a subscription check still awaiting. The check
+        // runs before isBusy is set here, so a failed check leaves only its message behind.
+        if (isBusy || !await CheckSubscriptionAsync()) return;
         try
         {
             // Set before the first UpdateUi so the buttons disable during the install, blocking a
