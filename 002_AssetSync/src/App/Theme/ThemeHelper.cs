@@ -12,7 +12,7 @@ internal static class ThemeHelper
     /// <summary>
     /// Throws if the string is not a colour BrushConverter recognises.
     /// </summary>
-    public static Brush ParseBrush(string c) => (Brush)new BrushConverter().ConvertFromString(c)!;
+    public static Brush ParseBrush(string color) => (Brush)new BrushConverter().ConvertFromString(color)!;
 
     /// <summary>
     /// Builds a pack URI into this assembly's Resources folder, so the file must be compiled in as
@@ -21,24 +21,24 @@ internal static class ThemeHelper
     public static System.Windows.Media.Imaging.BitmapImage LogoImage(string fileName) =>
         new(new Uri("pack://application:,,,/" + typeof(ThemeHelper).Assembly.GetName().Name + ";component/Resources/" + fileName));
 
-    public static void ApplyWindowTheme(Window w)
+    public static void ApplyWindowTheme(Window window)
     {
-        w.Icon = LogoImage("coin-wings-c-round-128.png");
-        w.Background = ParseBrush("#0B0D12");
-        w.Foreground = ParseBrush("#E5E7EB");
-        w.FontFamily = new FontFamily("Segoe UI");
-        w.FontSize = 13.0;
-        w.UseLayoutRounding = true;
+        window.Icon = LogoImage("coin-wings-c-round-128.png");
+        window.Background = ParseBrush("#0B0D12");
+        window.Foreground = ParseBrush("#E5E7EB");
+        window.FontFamily = new FontFamily("Segoe UI");
+        window.FontSize = 13.0;
+        window.UseLayoutRounding = true;
         // Display mode snaps glyphs to pixels, which suits small UI text on the dark background.
-        System.Windows.Media.TextOptions.SetTextFormattingMode(w, System.Windows.Media.TextFormattingMode.Display);
+        System.Windows.Media.TextOptions.SetTextFormattingMode(window, System.Windows.Media.TextFormattingMode.Display);
         // These store Color values, not Brush objects, despite the key names; consumers expecting
         // a Brush from these keys will not get one.
-        w.Resources["AccentBrush"] = (Color)System.Windows.Media.ColorConverter.ConvertFromString("#66D9B5");
-        w.Resources["MutedBrush"] = (Color)System.Windows.Media.ColorConverter.ConvertFromString("#B8BBC2");
-        w.Resources["BorderBrush"] = (Color)System.Windows.Media.ColorConverter.ConvertFromString("#30343C");
+        window.Resources["AccentBrush"] = (Color)System.Windows.Media.ColorConverter.ConvertFromString("#66D9B5");
+        window.Resources["MutedBrush"] = (Color)System.Windows.Media.ColorConverter.ConvertFromString("#B8BBC2");
+        window.Resources["BorderBrush"] = (Color)System.Windows.Media.ColorConverter.ConvertFromString("#30343C");
         // Registering the style under typeof(Button) makes it the implicit style for every Button
         // in this window; Add throws if that key is already present, so call this once per window.
-        w.Resources.Add(typeof(Button), System.Windows.Markup.XamlReader.Parse("""
+        window.Resources.Add(typeof(Button), System.Windows.Markup.XamlReader.Parse("""
         <Style xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation"
                xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml"
                TargetType="Button">
@@ -71,7 +71,7 @@ internal static class ThemeHelper
         </Style>
         """));
         // Called after the resources are set up so the title bar matches the themed window.
-        NativeChrome.UseDarkTitleBar(w);
+        NativeChrome.UseDarkTitleBar(window);
     }
 
     /// <summary>
@@ -80,14 +80,14 @@ internal static class ThemeHelper
     /// </summary>
     public static Button CreateButton(string content, bool primary = false)
     {
-        var b = new Button { Content = content };
-        b.Padding = new Thickness(12, 0, 12, 0);
-        b.MinHeight = 40;
-        b.FontSize = 15;
-        b.FontWeight = primary ? FontWeights.SemiBold : FontWeights.Normal;
-        b.Background = ParseBrush(primary ? "#66D9B5" : "#15181F");
-        b.Foreground = ParseBrush(primary ? "#030716" : "#E5E7EB");
-        b.BorderBrush = ParseBrush(primary ? "#66D9B5" : "#30343C");
-        return b;
+        var button = new Button { Content = content };
+        button.Padding = new Thickness(12, 0, 12, 0);
+        button.MinHeight = 40;
+        button.FontSize = 15;
+        button.FontWeight = primary ? FontWeights.SemiBold : FontWeights.Normal;
+        button.Background = ParseBrush(primary ? "#66D9B5" : "#15181F");
+        button.Foreground = ParseBrush(primary ? "#030716" : "#E5E7EB");
+        button.BorderBrush = ParseBrush(primary ? "#66D9B5" : "#30343C");
+        return button;
     }
 }

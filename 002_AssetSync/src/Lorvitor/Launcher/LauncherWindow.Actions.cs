@@ -16,7 +16,7 @@ internal sealed partial class LauncherWindow : Window
     {
         internal async void CheckUpdate()
         {
-            await Window.startAsync();
+            await Window.CheckForUpdatesAsync();
         }
 
         internal async void Rollback()
@@ -36,19 +36,19 @@ internal sealed partial class LauncherWindow : Window
                 // later checks fail.
                 KillRunningInstances();
                 Window.SetBusy(true);
-                ArchiveDescriptor current = Window.Navigator.LoadState()?.Previous
+                ArchiveDescriptor current = Window.installStore.LoadState()?.Previous
                     ?? throw new InvalidOperationException("マゲアから現在のランナー情報が送られていません。マゲアを起動してから実行してください");
                 // The server lookup is keyed by this hash, so a missing hash stops here rather
                 // than querying with null.
                 if (current.ArchiveSha256 is null)
                     throw new InvalidOperationException("現在のランナーの署名付き情報が不足しています。署名済みの redundancy、期限、過去署名鍵を含む情報をマゲアへ送ってください");
-                UpdateDescriptor previous = await Window.session2.Client.GetUpdateAsync(
+                UpdateDescriptor previous = await Window.licenseSession.Client.GetUpdateAsync(
                     "app",
                     current.ArchiveSha256,
                     CancellationToken.None);
 
                 // 以前のランナーの簡易情報ファイルが正規の情報と同じかを確認する。
-                string previousDirectory = Path.GetDirectoryName(Window.Navigator.LocateArchive(current))!;
+                string previousDirectory = Path.GetDirectoryName(Window.installStore.LocateArchive(current))!;
                 byte[] bytes = await File.ReadAllBytesAsync(
                     Path.Combine(previousDirectory, "app-update.json"));
                 // The on-disk app-update.json must hash to the manifest hash from the server data
@@ -60,7 +60,7 @@ internal sealed partial class LauncherWindow : Window
                 await Task.Run(() => ReleaseIntegrity.VerifyDirectory(previousDirectory));
 
                 // Reached only when the manifest hash and the directory check both succeeded.
-                Window.Navigator.Rollback();
+                Window.installStore.Rollback();
                 Window.UpdateUi("ゲーム情報の更新に成功しました");
             }
             catch (Exception exception)

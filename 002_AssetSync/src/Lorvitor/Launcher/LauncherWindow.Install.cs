@@ -17,7 +17,7 @@ internal sealed partial class LauncherWindow : Window
     private async Task<bool> EnsureSessionAsync()               //// UI thread
     {
         // A loaded snapshot is trusted without a new server round trip.
-        if(session2.Snapshot is not null)               //// a session is already in memory
+        if(licenseSession.Snapshot is not null)               //// a session is already in memory
         {
             return true;
         }
@@ -30,18 +30,18 @@ internal sealed partial class LauncherWindow : Window
         StatusText.Text = string.Intern(StringDecryptor.GetString(checkingKey, BitMixer.MixWords(38740866, 1982319009, 1245650644, -241423535)));
         // Without a running install, the default token is used, so the refresh cannot be
         // cancelled.
-        try { await session2.RefreshAsync(cancelSource?.Token ?? default); }
+        try { await licenseSession.RefreshAsync(cancelSource?.Token ?? default); }
         catch(LicenseDeniedException) { licenseDenied = true; }
         finally { SetBusy(false); }
         // The licence window is modal, so the snapshot is read again only after it closes.
         if(licenseDenied)                                    //// denied → the licence window
         {
-            new LicenseWindow(session2, null) { Owner = this }.ShowDialog();
+            new LicenseWindow(licenseSession, null) { Owner = this }.ShowDialog();
         }
         UpdateUi(null);
         // True only if a refresh or the licence window left a snapshot behind; other refresh
         // errors propagate to the caller.
-        return session2.Snapshot is not null;
+        return licenseSession.Snapshot is not null;
     }
 
     private async Task InstallAsync(Func<Stream> open, CancellationToken token)   //// UI thread
@@ -87,7 +87,7 @@ internal sealed partial class LauncherWindow : Window
                         // Rewind after hashing so the package is applied from its first byte, not
                         // from the end left by the hash.
                         stream.Position = 0L;
-                        var update = await session2.Client.GetUpdateAsync("app", hashHex, operation.Token);
+                        var update = await licenseSession.Client.GetUpdateAsync("app", hashHex, operation.Token);
                         // The length reported by the server must match exactly; any mismatch stops
                         // before the package is applied.
                         if(stream.Length != update.Size)
@@ -99,10 +99,10 @@ internal sealed partial class LauncherWindow : Window
                         }
                         // Runs only after both the hash lookup and the size check succeed, with
                         // the same linked token so cancellation still reaches it.
-                        Navigator.ImportArchive(stream, null, hashHex, update.Version, update.ManifestSha256, operation.Token);
+                        installStore.ImportArchive(stream, null, hashHex, update.Version, update.ManifestSha256, operation.Token);
                     });
                     var processPath = Environment.ProcessPath;
-                    var root = Navigator.Root;
+                    var root = installStore.Root;
                     BitMixer.ThreadCounter = 1188325156 ^ BitMixer.KeyMaterial;
                     var targetKey = BitMixer.MixWordsSecondary(-1849718766, 1098784039, 1696842249, 1188325156);
                     BitMixer.ThreadCounter = 324560737 ^ BitMixer.KeyMaterial;

@@ -88,7 +88,7 @@ internal sealed partial class LauncherWindow : Window
 
     internal void OnLicenseClicked(object sender, RoutedEventArgs e)
     {
-      new LicenseWindow(this.Window.session2, null) { Owner = this.Window }.ShowDialog();
+      new LicenseWindow(this.Window.licenseSession, null) { Owner = this.Window }.ShowDialog();
       this.Window.UpdateUi(null);
     }
 
@@ -99,10 +99,10 @@ internal sealed partial class LauncherWindow : Window
     {
       try
       {
-        VersionChange change = this.Window.Navigator.LoadState();
+        VersionChange change = this.Window.installStore.LoadState();
         if (change != null)
         {
-          LaunchExecutable(this.Window.Navigator.LocateArchive(change.Current));
+          LaunchExecutable(this.Window.installStore.LocateArchive(change.Current));
           return;
         }
 

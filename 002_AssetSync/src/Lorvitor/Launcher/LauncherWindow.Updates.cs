@@ -14,7 +14,7 @@ namespace Lorvitor.Launcher;
 internal sealed partial class LauncherWindow : Window
 {
     /// <summary>Runs the update flow on the window, so the user sees where it stopped if anything fails.</summary>
-    private async Task startAsync()
+    private async Task CheckForUpdatesAsync()
     {
         if (handingOff) return;
 
@@ -32,8 +32,8 @@ internal sealed partial class LauncherWindow : Window
                 SetBusy(true);
                 StatusText.Visibility = Visibility.Visible;
                 StatusText.Text = "Checking for updates…";
-                var release = await session2.Client.GetUpdateAsync("app", null, cancellation.Token);
-                var current = Navigator.LoadState()?.Current;
+                var release = await licenseSession.Client.GetUpdateAsync("app", null, cancellation.Token);
+                var current = installStore.LoadState()?.Current;
                 // The update is skipped only when both versions parse and the installed one is at
                 // least the latest; a missing manifest or an unparsable version always falls
                 // through to a download.
@@ -49,7 +49,7 @@ internal sealed partial class LauncherWindow : Window
                 var file = Path.Combine(Path.GetTempPath(), "LorvitorNxk" + Guid.NewGuid().ToString("N") + ".exe");
                 try
                 {
-                    await session2.Client.DownloadAsync(release, file, new Progress<double>(f => showPercent(Math.Round(f * 100))), cancellation.Token);
+                    await licenseSession.Client.DownloadAsync(release, file, new Progress<double>(f => showPercent(Math.Round(f * 100))), cancellation.Token);
                     // Staging reads from the temp copy through a stream factory, so the same path
                     // serves both a download and a file picked by hand.
                     await InstallAsync(() => File.OpenRead(file), cancellation.Token);

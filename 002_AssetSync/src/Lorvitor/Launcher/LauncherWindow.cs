@@ -12,8 +12,8 @@ namespace Lorvitor.Launcher;
 
 internal sealed partial class LauncherWindow : Window
 {
-    private readonly LocalInstallStore Navigator = new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvitor"));
-    private readonly SubscriptionSession session2;
+    private readonly LocalInstallStore installStore = new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvitor"));
+    private readonly SubscriptionSession licenseSession;
     private CancellationTokenSource? cancelSource;
     private bool isBusy;
     private bool handingOff;
@@ -26,19 +26,19 @@ internal sealed partial class LauncherWindow : Window
     public LauncherWindow(SubscriptionSession? session = null)
     {
         InitializeComponent();
-        session2 = session ?? ClientLicense.Session;
+        licenseSession = session ?? ClientLicense.Session;
         ThemeHelper.ApplyWindowTheme(this);
         var state = new LaunchState { Window = this, session = session };
         var actions = new LauncherActions { menu = launcherMenu, context = state };
         launchButton.Click += state.OnLaunchClicked;
         cancelButton.Click += state.OnCancelClicked;
-        cancelButton2.Click += state.OnLicenseClicked;
+        licenseButton.Click += state.OnLicenseClicked;
         menuButton.Click += actions.ShowMenu;
-        nextMenuItem.Click += (_, _) => state.CheckUpdate();
-        exitMenuItem.Click += (_, _) => state.Rollback();
+        checkUpdatesMenuItem.Click += (_, _) => state.CheckUpdate();
+        rollbackMenuItem.Click += (_, _) => state.Rollback();
         pickFileMenuItem.Click += async (sender, e) => await onPickFile(sender, e);
         resumeButton.Click += (_, _) => state.SwitchToPrevious();
-        nagafat3tstmj.Click += async (_, _) => await InstallAsync();
+        installLatestButton.Click += async (_, _) => await InstallAsync();
         Closing += state.OnWindowClosing;
         Closed += state.OnWindowClosed;
         SetBusy(false);
@@ -53,47 +53,47 @@ internal sealed partial class LauncherWindow : Window
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void SetBusy(bool c)
+    private void SetBusy(bool busy)
     {
-        isBusy = c;
-        launchButton.IsEnabled = nextMenuItem.IsEnabled = !c && session2.Configured;
-        menuButton.IsEnabled = cancelButton2.IsEnabled = !c;
-        resumeButton.IsEnabled = !c && session2.Configured;
+        isBusy = busy;
+        launchButton.IsEnabled = checkUpdatesMenuItem.IsEnabled = !busy && licenseSession.Configured;
+        menuButton.IsEnabled = licenseButton.IsEnabled = !busy;
+        resumeButton.IsEnabled = !busy && licenseSession.Configured;
         // Resume is shown only when saved state exists, and never while busy. LoadState is called
         // again for the rollback item below, so the two checks can see different state.
-        resumeButton.Visibility = c || Navigator.LoadState() is null ? Visibility.Collapsed : Visibility.Visible;
+        resumeButton.Visibility = busy || installStore.LoadState() is null ? Visibility.Collapsed : Visibility.Visible;
         // Rollback needs saved state that records a Previous entry.
-        exitMenuItem.IsEnabled = !c && Navigator.LoadState()?.Previous is not null;
+        rollbackMenuItem.IsEnabled = !busy && installStore.LoadState()?.Previous is not null;
         // Cancel is offered only when the running work has a cancellation source to signal.
-        cancelButton.IsEnabled = c && cancelSource != null;
+        cancelButton.IsEnabled = busy && cancelSource != null;
         cancelButton.Visibility = cancelButton.IsEnabled ? Visibility.Visible : Visibility.Collapsed;
-        progressBar.Visibility = c ? Visibility.Visible : Visibility.Collapsed;
-        progressBar.IsIndeterminate = c;
+        progressBar.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+        progressBar.IsIndeterminate = busy;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private static void CreateShortcut(string c)
+    private static void CreateShortcut(string target)
     {
         // WScript.Shell is reached by ProgID through late-bound dynamic calls, so it throws when
         // the script host is not registered.
-        var d = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("WScript.Shell unavailable.");
-        dynamic? e = Activator.CreateInstance(d);
-        dynamic? p = null;
+        var shellType = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("WScript.Shell unavailable.");
+        dynamic? shell = Activator.CreateInstance(shellType);
+        dynamic? shortcut = null;
         try
         {
-            p = e.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "Lorvitor Agent.lnk"));
-            p.TargetPath = c;
-            p.WorkingDirectory = Path.GetDirectoryName(c);
+            shortcut = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "Lorvitor Agent.lnk"));
+            shortcut.TargetPath = target;
+            shortcut.WorkingDirectory = Path.GetDirectoryName(target);
             // The ",0" suffix takes the first icon stored in the target file.
-            p.IconLocation = c + ",0";
-            p.Save();
+            shortcut.IconLocation = target + ",0";
+            shortcut.Save();
         }
         finally
         {
-            if (p is not null)
-                Marshal.FinalReleaseComObject(p);
+            if (shortcut is not null)
+                Marshal.FinalReleaseComObject(shortcut);
 
-            Marshal.FinalReleaseComObject(e);
+            Marshal.FinalReleaseComObject(shell);
         }
     }
 }

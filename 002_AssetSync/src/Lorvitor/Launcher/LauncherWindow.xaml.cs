@@ -7,26 +7,26 @@ namespace Lorvitor.Launcher;
 internal sealed partial class LauncherWindow : Window
 {
     /// <summary>
-    /// Rebuilds every control from Navigator.LoadState and session2 on each call. A null change
+    /// Rebuilds every control from installStore.LoadState and licenseSession on each call. A null change
     /// means nothing is installed.
     /// </summary>
     private void UpdateUi(string message = null)
     {
         StatusText.Foreground = ThemeHelper.ParseBrush("#FFD0D0D0");
-        VersionChange change = Navigator.LoadState();
+        VersionChange change = installStore.LoadState();
         channelText.Text = change != null ? "Installed" : "Not installed";
         footerText.Text = change != null ? "Version " + change.Current.Version : "No version installed";
         launchButton.Content = change != null ? "Launch" : "Install";
-        exitMenuItem.Visibility = change?.Previous != null ? Visibility.Visible : Visibility.Collapsed;
+        rollbackMenuItem.Visibility = change?.Previous != null ? Visibility.Visible : Visibility.Collapsed;
         // Rollback is offered only when a previous release exists and isBusy is not set.
-        exitMenuItem.IsEnabled = change?.Previous != null && !isBusy;
-        // Install and launch need session2.Configured and no running operation.
-        launchButton.IsEnabled = nextMenuItem.IsEnabled = !isBusy && session2.Configured;
-        nagafat3tstmj.IsEnabled = !isBusy && session2.Configured;
-        nagafat3tstmj.Visibility = change == null || isBusy ? Visibility.Collapsed : Visibility.Visible;
-        // An explicit message takes priority. Otherwise the status shows only while session2 is
+        rollbackMenuItem.IsEnabled = change?.Previous != null && !isBusy;
+        // Install and launch need licenseSession.Configured and no running operation.
+        launchButton.IsEnabled = checkUpdatesMenuItem.IsEnabled = !isBusy && licenseSession.Configured;
+        installLatestButton.IsEnabled = !isBusy && licenseSession.Configured;
+        installLatestButton.Visibility = change == null || isBusy ? Visibility.Collapsed : Visibility.Visible;
+        // An explicit message takes priority. Otherwise the status shows only while licenseSession is
         // not configured.
-        StatusText.Text = message ?? (session2.Configured ? "" : session2.Status);
+        StatusText.Text = message ?? (licenseSession.Configured ? "" : licenseSession.Status);
         StatusText.Visibility = !string.IsNullOrEmpty(StatusText.Text) ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -47,7 +47,7 @@ internal sealed partial class LauncherWindow : Window
             isBusy = true;
             UpdateUi("Installing signed Lorvitor files...");
             using var handler = new System.Net.Http.HttpClientHandler();
-            await Navigator.InstallLatestAsync(Strings.Release, handler);
+            await installStore.InstallLatestAsync(Strings.Release, handler);
             UpdateUi("Lorvitor update complete.");
         }
         catch (Exception ex) { UpdateUi($"Failed: {ex.Message}"); }
@@ -59,7 +59,7 @@ internal sealed partial class LauncherWindow : Window
         // Does nothing while busy or unless the user answers Yes.
         if (isBusy || MessageBox.Show("Restore the previous Lorvitor release?", "Rollback Lorvitor", MessageBoxButton.YesNo,
             MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        try { isBusy = true; UpdateUi("Restoring previous release..."); await Task.Run(Navigator.Rollback); UpdateUi("Previous release restored."); }
+        try { isBusy = true; UpdateUi("Restoring previous release..."); await Task.Run(installStore.Rollback); UpdateUi("Previous release restored."); }
         catch (Exception ex) { UpdateUi($"Rollback failed: {ex.Message}"); }
         finally { isBusy = false; UpdateUi(); }
     }

@@ -74,7 +74,7 @@ namespace Lorvitor.Wpf
         {
             // Window and element resources are searched first, then application resources.
             // Application.Current may be null, for example when hosted outside a WPF application.
-            var resource = ((FrameworkElement)window).TryFindResource(resourceKey) ?? Application.Current?.TryFindResource(resourceKey);
+            var resource = window.TryFindResource(resourceKey) ?? Application.Current?.TryFindResource(resourceKey);
             if (resource is SolidColorBrush brush) resource = brush.Color;
             if (resource is Color color)
             {
