@@ -40,9 +40,9 @@ internal sealed class ReleaseDownloader : IDisposable
 
         await using Stream releaseStream = await releaseResponse.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         using JsonDocument releaseDocument = await JsonDocument.ParseAsync(releaseStream, cancellationToken: cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        JsonElement jsonElement = releaseDocument.RootElement;
-        string releaseTag = (jsonElement.TryGetProperty("tag_name", out var value) ? value.GetString() : "") ?? "";
-        if (!jsonElement.TryGetProperty("assets", out var assets) || assets.ValueKind != JsonValueKind.Array)
+        JsonElement release = releaseDocument.RootElement;
+        string releaseTag = (release.TryGetProperty("tag_name", out var tagElement) ? tagElement.GetString() : "") ?? "";
+        if (!release.TryGetProperty("assets", out var assets) || assets.ValueKind != JsonValueKind.Array)
         {
             throw new InvalidDataException("GitHub latest release did not include an asset list.");
         }
@@ -50,7 +50,7 @@ internal sealed class ReleaseDownloader : IDisposable
         JsonElement? selectedAsset = null;
         foreach (JsonElement item in assets.EnumerateArray())
         {
-            if (item.TryGetProperty("name", out var value3) && value3.GetString() is string candidateName && MatchesAssetPattern(candidateName, settings.AssetName))
+            if (item.TryGetProperty("name", out var nameElement) && nameElement.GetString() is string candidateName && MatchesAssetPattern(candidateName, settings.AssetName))
             {
                 selectedAsset = item;
                 break;
@@ -70,23 +70,20 @@ internal sealed class ReleaseDownloader : IDisposable
         }
 
         if (!selectedAsset.HasValue || selectedAsset.Value.ValueKind != JsonValueKind.Object
-            || !selectedAsset.Value.TryGetProperty("browser_download_url", out var value4)
-            || string.IsNullOrWhiteSpace(value4.GetString()))
+            || !selectedAsset.Value.TryGetProperty("browser_download_url", out var urlElement)
+            || string.IsNullOrWhiteSpace(urlElement.GetString()))
         {
             throw new InvalidDataException("No Windows update zip was found on the release.");
         }
 
-        string downloadUrl = value4.GetString() ?? "";
-        string assetName = (selectedAsset.Value.TryGetProperty("name", out var value5) ? value5.GetString() : null) ?? settings.AssetName;
+        string downloadUrl = urlElement.GetString() ?? "";
+        string assetName = (selectedAsset.Value.TryGetProperty("name", out var assetNameElement) ? assetNameElement.GetString() : null) ?? settings.AssetName;
         if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out var uriResult) || uriResult.Scheme != Uri.UriSchemeHttps)
         {
             throw new InvalidDataException("GitHub update asset URL is invalid or not HTTPS.");
         }
 
-        string tempDirectory = Path.GetTempPath();
-        string filePrefix = "LORVITOR-update-";
-        Guid guid = Guid.NewGuid();
-        string tempFilePath = Path.Combine(tempDirectory, filePrefix + guid.ToString("N") + ".zip");
+        string tempFilePath = Path.Combine(Path.GetTempPath(), "LORVITOR-update-" + Guid.NewGuid().ToString("N") + ".zip");
         try
         {
             using HttpResponseMessage downloadResponse = await _httpClient.GetAsync(uriResult, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -97,8 +94,7 @@ internal sealed class ReleaseDownloader : IDisposable
             }
 
             long? contentLength = downloadResponse.Content.Headers.ContentLength;
-            long num = _maximumArchiveBytes;
-            if (contentLength > num && contentLength.HasValue)
+            if (contentLength > _maximumArchiveBytes)
             {
                 throw new InvalidDataException("Update download exceeds maximum allowed size.");
             }
@@ -146,30 +142,30 @@ internal sealed class ReleaseDownloader : IDisposable
             return false;
         }
 
-        int n = pattern.IndexOf('*');
-        if (n < 0)
+        int star = pattern.IndexOf('*');
+        if (star < 0)
         {
             return string.Equals(name, pattern, StringComparison.Ordinal);
         }
 
-        if (pattern.IndexOf('*', n + 1) >= 0)
+        if (pattern.IndexOf('*', star + 1) >= 0)
         {
             return false;
         }
 
-        string text = pattern.Substring(0, n);
-        string text2 = pattern.Substring(n + 1);
-        if (!name.StartsWith(text, StringComparison.Ordinal))
+        string prefix = pattern.Substring(0, star);
+        string suffix = pattern.Substring(star + 1);
+        if (!name.StartsWith(prefix, StringComparison.Ordinal))
         {
             return false;
         }
 
-        if (!name.EndsWith(text2, StringComparison.Ordinal))
+        if (!name.EndsWith(suffix, StringComparison.Ordinal))
         {
             return false;
         }
 
-        return name.Length >= text.Length + text2.Length;
+        return name.Length >= prefix.Length + suffix.Length;
     }
 
     public void Dispose()
