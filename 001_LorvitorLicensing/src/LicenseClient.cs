@@ -84,11 +84,11 @@ public sealed class LicenseClient : IDisposable {
     public async Task DownloadAsync(UpdateDescriptor descriptor, string destination, IProgress<double>? progress = null, CancellationToken cancellation = default) {
         ClientRequest request = await Sign("update/download", new UpdateRequest(descriptor.Kind, descriptor.Sha256), cancellation).ConfigureAwait(false);
         using HttpRequestMessage message = new(HttpMethod.Post, "v1/update/download") { Content = JsonContent.Create(Id.Sign(request), null, Wire.Json) };
-        using HttpResponseMessage test = await Http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellation).ConfigureAwait(false);
-        test.EnsureSuccessStatusCode();
+        using HttpResponseMessage response = await Http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellation).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
         // Content-Length is optional; when absent, the size is enforced only by the byte count
         // while streaming.
-        if (test.Content.Headers.ContentLength is { } x && x != descriptor.Size) throw new InvalidDataException("The update size does not match.");
+        if (response.Content.Headers.ContentLength is { } length && length != descriptor.Size) throw new InvalidDataException("The update size does not match.");
         // A fresh GUID per download keeps concurrent downloads to the same destination from
         // sharing a part file, and CreateNew fails rather than overwrite one.
         string tmp = destination + "." + Guid.NewGuid().ToString("N") + ".part";
@@ -97,7 +97,7 @@ public sealed class LicenseClient : IDisposable {
             // The linked source adds a 30-minute ceiling on the body copy while still honouring
             // the caller's token.
             source.CancelAfter(TimeSpan.FromMinutes(30));
-            await using (Stream stream = await test.Content.ReadAsStreamAsync(source.Token).ConfigureAwait(false)) {
+            await using (Stream stream = await response.Content.ReadAsStreamAsync(source.Token).ConfigureAwait(false)) {
                 await using FileStream output = new(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true);
                 using IncrementalHash digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 byte[] buffer = new byte[128 * 1024];
