@@ -42,7 +42,7 @@ internal sealed partial class LauncherWindow : Window
                 // than querying with null.
                 if (current.ArchiveSha256 is null)
                     throw new InvalidOperationException("現在のランナーの署名付き情報が不足しています。署名済みの redundancy、期限、過去署名鍵を含む情報をマゲアへ送ってください");
-                UpdateDescriptor previous = await Window.licenseSession.Client.GetUpdateAsync(
+                UpdateDescriptor previous = await Window.session2.Client.GetUpdateAsync(
                     "app",
                     current.ArchiveSha256,
                     CancellationToken.None);

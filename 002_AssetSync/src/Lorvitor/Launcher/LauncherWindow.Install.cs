@@ -17,7 +17,7 @@ internal sealed partial class LauncherWindow : Window
     private async Task<bool> EnsureSessionAsync()               //// UI thread
     {
         // A loaded snapshot is trusted without a new server round trip.
-        if(licenseSession.Snapshot is not null)               //// a session is already in memory
+        if(session2.Snapshot is not null)               //// a session is already in memory
         {
             return true;
         }
@@ -30,18 +30,18 @@ internal sealed partial class LauncherWindow : Window
         StatusText.Text = string.Intern(StringDecryptor.GetString(checkingKey, BitMixer.MixWords(38740866, 1982319009, 1245650644, -241423535)));
         // Without a running install, the default token is used, so the refresh cannot be
         // cancelled.
-        try { await licenseSession.RefreshAsync(cancelSource?.Token ?? default); }
+        try { await session2.RefreshAsync(cancelSource?.Token ?? default); }
         catch(LicenseDeniedException) { licenseDenied = true; }
         finally { SetBusy(false); }
         // The licence window is modal, so the snapshot is read again only after it closes.
         if(licenseDenied)                                    //// denied → the licence window
         {
-            new LicenseWindow(licenseSession, null) { Owner = this }.ShowDialog();
+            new LicenseWindow(session2, null) { Owner = this }.ShowDialog();
         }
         UpdateUi(null);
         // True only if a refresh or the licence window left a snapshot behind; other refresh
         // errors propagate to the caller.
-        return licenseSession.Snapshot is not null;
+        return session2.Snapshot is not null;
     }
 
     private async Task InstallAsync(Func<Stream> open, CancellationToken token)   //// UI thread
@@ -87,7 +87,7 @@ internal sealed partial class LauncherWindow : Window
                         // Rewind after hashing so the package is applied from its first byte, not
                         // from the end left by the hash.
                         stream.Position = 0L;
-                        var update = await licenseSession.Client.GetUpdateAsync("app", hashHex, operation.Token);
+                        var update = await session2.Client.GetUpdateAsync("app", hashHex, operation.Token);
                         // The length reported by the server must match exactly; any mismatch stops
                         // before the package is applied.
                         if(stream.Length != update.Size)

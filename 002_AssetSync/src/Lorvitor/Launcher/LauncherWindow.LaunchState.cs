@@ -88,7 +88,7 @@ internal sealed partial class LauncherWindow : Window
 
     internal void OnLicenseClicked(object sender, RoutedEventArgs e)
     {
-      new LicenseWindow(this.Window.licenseSession, null) { Owner = this.Window }.ShowDialog();
+      new LicenseWindow(this.Window.session2, null) { Owner = this.Window }.ShowDialog();
       this.Window.UpdateUi(null);
     }
 

@@ -32,7 +32,7 @@ internal sealed partial class LauncherWindow : Window
                 SetBusy(true);
                 StatusText.Visibility = Visibility.Visible;
                 StatusText.Text = "Checking for updates…";
-                var release = await licenseSession.Client.GetUpdateAsync("app", null, cancellation.Token);
+                var release = await session2.Client.GetUpdateAsync("app", null, cancellation.Token);
                 var current = installStore.LoadState()?.Current;
                 // The update is skipped only when both versions parse and the installed one is at
                 // least the latest; a missing manifest or an unparsable version always falls
@@ -49,7 +49,7 @@ internal sealed partial class LauncherWindow : Window
                 var file = Path.Combine(Path.GetTempPath(), "LorvitorNxk" + Guid.NewGuid().ToString("N") + ".exe");
                 try
                 {
-                    await licenseSession.Client.DownloadAsync(release, file, new Progress<double>(f => showPercent(Math.Round(f * 100))), cancellation.Token);
+                    await session2.Client.DownloadAsync(release, file, new Progress<double>(f => showPercent(Math.Round(f * 100))), cancellation.Token);
                     // Staging reads from the temp copy through a stream factory, so the same path
                     // serves both a download and a file picked by hand.
                     await InstallAsync(() => File.OpenRead(file), cancellation.Token);

@@ -13,7 +13,7 @@ namespace Lorvitor.Launcher;
 internal sealed partial class LauncherWindow : Window
 {
     private readonly LocalInstallStore installStore = new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvitor"));
-    private readonly SubscriptionSession licenseSession;
+    private readonly SubscriptionSession session2;
     private CancellationTokenSource? cancelSource;
     private bool isBusy;
     private bool handingOff;
@@ -26,7 +26,7 @@ internal sealed partial class LauncherWindow : Window
     public LauncherWindow(SubscriptionSession? session = null)
     {
         InitializeComponent();
-        licenseSession = session ?? ClientLicense.Session;
+        session2 = session ?? ClientLicense.Session;
         ThemeHelper.ApplyWindowTheme(this);
         var state = new LaunchState { Window = this, session = session };
         var actions = new LauncherActions { menu = launcherMenu, context = state };
@@ -56,9 +56,9 @@ internal sealed partial class LauncherWindow : Window
     private void SetBusy(bool busy)
     {
         isBusy = busy;
-        launchButton.IsEnabled = checkUpdatesMenuItem.IsEnabled = !busy && licenseSession.Configured;
+        launchButton.IsEnabled = checkUpdatesMenuItem.IsEnabled = !busy && session2.Configured;
         menuButton.IsEnabled = licenseButton.IsEnabled = !busy;
-        resumeButton.IsEnabled = !busy && licenseSession.Configured;
+        resumeButton.IsEnabled = !busy && session2.Configured;
         // Resume is shown only when saved state exists, and never while busy. LoadState is called
         // again for the rollback item below, so the two checks can see different state.
         resumeButton.Visibility = busy || installStore.LoadState() is null ? Visibility.Collapsed : Visibility.Visible;

@@ -7,7 +7,7 @@ namespace Lorvitor.Launcher;
 internal sealed partial class LauncherWindow : Window
 {
     /// <summary>
-    /// Rebuilds every control from installStore.LoadState and licenseSession on each call. A null change
+    /// Rebuilds every control from installStore.LoadState and session2 on each call. A null change
     /// means nothing is installed.
     /// </summary>
     private void UpdateUi(string message = null)
@@ -20,13 +20,13 @@ internal sealed partial class LauncherWindow : Window
         rollbackMenuItem.Visibility = change?.Previous != null ? Visibility.Visible : Visibility.Collapsed;
         // Rollback is offered only when a previous release exists and isBusy is not set.
         rollbackMenuItem.IsEnabled = change?.Previous != null && !isBusy;
-        // Install and launch need licenseSession.Configured and no running operation.
-        launchButton.IsEnabled = checkUpdatesMenuItem.IsEnabled = !isBusy && licenseSession.Configured;
-        installLatestButton.IsEnabled = !isBusy && licenseSession.Configured;
+        // Install and launch need session2.Configured and no running operation.
+        launchButton.IsEnabled = checkUpdatesMenuItem.IsEnabled = !isBusy && session2.Configured;
+        installLatestButton.IsEnabled = !isBusy && session2.Configured;
         installLatestButton.Visibility = change == null || isBusy ? Visibility.Collapsed : Visibility.Visible;
-        // An explicit message takes priority. Otherwise the status shows only while licenseSession is
+        // An explicit message takes priority. Otherwise the status shows only while session2 is
         // not configured.
-        StatusText.Text = message ?? (licenseSession.Configured ? "" : licenseSession.Status);
+        StatusText.Text = message ?? (session2.Configured ? "" : session2.Status);
         StatusText.Visibility = !string.IsNullOrEmpty(StatusText.Text) ? Visibility.Visible : Visibility.Collapsed;
     }
 
