@@ -58,11 +58,11 @@ public sealed class InstallStoreTests : IDisposable
         var second = Store.ImportArchive(new MemoryStream(Package(key, "2.0")), progress.Add, "hash", "2.0");
         Assert.Equal(("2.0", "1.0", "hash"), (second.Current.Version, second.Previous.Version, second.Current.ArchiveSha256));
         Assert.Equal("Extracting 6 / 6", progress.Last());
-        Assert.Equal("exe 2.0", File.ReadAllText(Store.LocateArchive(Store.LoadState()!.Current)));
+        Assert.Equal("exe 2.0", File.ReadAllText(Store.LocateExecutable(Store.LoadState()!.Current)));
 
         var rolledBack = Store.Rollback();
         Assert.Equal(("1.0", "2.0"), (rolledBack.Current.Version, rolledBack.Previous.Version));
-        Assert.Equal("exe 1.0", File.ReadAllText(Store.LocateArchive(Store.LoadState()!.Current)));
+        Assert.Equal("exe 1.0", File.ReadAllText(Store.LocateExecutable(Store.LoadState()!.Current)));
         Assert.Equal("2.0", Store.Rollback().Current.Version);
     }
 

@@ -19,7 +19,7 @@ internal sealed class LocalInstallStore
     public LocalInstallStore(string root,string? trustedPublicKey=null){this.trustedPublicKey=trustedPublicKey; this.root=Path.GetFullPath(root);}
     public string Root=>root; private string StatePath=>Path.Combine(Root,"state.json");
     [MethodImpl(MethodImplOptions.NoInlining)] public VersionChange? LoadState(){ if(!File.Exists(StatePath)) return null; return JsonSerializer.Deserialize<VersionChange>(File.ReadAllText(StatePath),JsonOptions) ?? throw new InvalidDataException("The install state file is invalid."); }
-    [MethodImpl(MethodImplOptions.NoInlining)] public string LocateArchive(ArchiveDescriptor descriptor){ string directory=ResolveInside(Path.Combine(Root,"versions"),descriptor.Directory), path=Path.Combine(directory,"launcher.exe"); if(!File.Exists(path)) path=Path.Combine(directory,"launcher.dll"); if(!File.Exists(path)) throw new FileNotFoundException("The installed version is incomplete."); return path; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public string LocateExecutable(ArchiveDescriptor descriptor){ string directory=ResolveInside(Path.Combine(Root,"versions"),descriptor.Directory), path=Path.Combine(directory,"launcher.exe"); if(!File.Exists(path)) path=Path.Combine(directory,"launcher.dll"); if(!File.Exists(path)) throw new FileNotFoundException("The installed version is incomplete."); return path; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public VersionChange ImportArchive(Stream archive,Action<string>? progress=null,string? origin=null,string? expectedVersion=null,string? expectedManifestHash=null,CancellationToken cancellationToken=default)
     {
@@ -68,10 +68,10 @@ internal sealed class LocalInstallStore
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public VersionChange Rollback(){string lockPath=Path.Combine(Root,".lock");
     // The lock file is opened with FileMode.Open, so a root where no import has ever run fails
-    // here. LocateArchive is called first so that rollback to a folder with no launcher is refused
+    // here. LocateExecutable is called first so that rollback to a folder with no launcher is refused
     // before the state changes. Rolling back swaps Current and Previous, so calling it twice
     // returns to the version you started from.
-    using(new FileStream(lockPath,FileMode.Open,FileAccess.ReadWrite,FileShare.None)){var state=LoadState()??throw new InvalidOperationException("No version is installed.");ArchiveDescriptor previous=state.Previous??throw new InvalidOperationException("No previous version to roll back to.");LocateArchive(previous);var rolledBack=new VersionChange(previous,state.Current);Save(rolledBack);return rolledBack;}}
+    using(new FileStream(lockPath,FileMode.Open,FileAccess.ReadWrite,FileShare.None)){var state=LoadState()??throw new InvalidOperationException("No version is installed.");ArchiveDescriptor previous=state.Previous??throw new InvalidOperationException("No previous version to roll back to.");LocateExecutable(previous);var rolledBack=new VersionChange(previous,state.Current);Save(rolledBack);return rolledBack;}}
     /// <summary>
     /// The state is written to a temp file and then moved over state.json, so a reader sees either
     /// the old file or the new one and never a partly written one.

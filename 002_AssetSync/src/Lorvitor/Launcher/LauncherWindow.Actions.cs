@@ -48,7 +48,7 @@ internal sealed partial class LauncherWindow : Window
                     CancellationToken.None);
 
                 // 以前のランナーの簡易情報ファイルが正規の情報と同じかを確認する。
-                string previousDirectory = Path.GetDirectoryName(Window.installStore.LocateArchive(current))!;
+                string previousDirectory = Path.GetDirectoryName(Window.installStore.LocateExecutable(current))!;
                 byte[] bytes = await File.ReadAllBytesAsync(
                     Path.Combine(previousDirectory, "app-update.json"));
                 // The on-disk app-update.json must hash to the manifest hash from the server data

@@ -102,7 +102,7 @@ internal sealed partial class LauncherWindow : Window
         VersionChange change = this.Window.installStore.LoadState();
         if (change != null)
         {
-          LaunchExecutable(this.Window.installStore.LocateArchive(change.Current));
+          LaunchExecutable(this.Window.installStore.LocateExecutable(change.Current));
           return;
         }
 
