@@ -36,19 +36,19 @@ internal sealed partial class LauncherWindow : Window
                 // later checks fail.
                 KillRunningInstances();
                 Window.SetBusy(true);
-                ArchiveDescriptor current = Window.installStore.LoadState()?.Previous
+                ArchiveDescriptor previousRelease = Window.installStore.LoadState()?.Previous
                     ?? throw new InvalidOperationException("マゲアから現在のランナー情報が送られていません。マゲアを起動してから実行してください");
                 // The server lookup is keyed by this hash, so a missing hash stops here rather
                 // than querying with null.
-                if (current.ArchiveSha256 is null)
+                if (previousRelease.ArchiveSha256 is null)
                     throw new InvalidOperationException("現在のランナーの署名付き情報が不足しています。署名済みの redundancy、期限、過去署名鍵を含む情報をマゲアへ送ってください");
                 UpdateDescriptor previous = await Window.session2.Client.GetUpdateAsync(
                     "app",
-                    current.ArchiveSha256,
+                    previousRelease.ArchiveSha256,
                     CancellationToken.None);
 
                 // 以前のランナーの簡易情報ファイルが正規の情報と同じかを確認する。
-                string previousDirectory = Path.GetDirectoryName(Window.installStore.LocateExecutable(current))!;
+                string previousDirectory = Path.GetDirectoryName(Window.installStore.LocateExecutable(previousRelease))!;
                 byte[] bytes = await File.ReadAllBytesAsync(
                     Path.Combine(previousDirectory, "app-update.json"));
                 // The on-disk app-update.json must hash to the manifest hash from the server data
